@@ -160,7 +160,7 @@ namespace ConsoleApplication2
                     // Any line containing "#include" is taken, even in a comment or string. The
                     // text after the first "#include" characters is parsed, so leading text before
                     // the directive must not itself contain them.
-                    string include = cline.Substring("#include".Length).TrimStart(new char[] { ' ', '\t' });
+                    string include = cline.Substring(cline.IndexOf("#include") + "#include".Length).TrimStart(new char[] { ' ', '\t' });
                     // A trailing comment or a space after the closing quote breaks the EndsWith
                     // test, and the line is silently skipped.
                     if (include.StartsWith("\"") && include.EndsWith("\""))
@@ -237,9 +237,8 @@ namespace ConsoleApplication2
                         }
                         else
                         {
-                            // The line number is zero-based. The same header missing at different
-                            // lines gives separate entries.
-                            string mstr = "// not found! \"" + fn + "\" (referenced in '" + fname + "', line " + line + ")";
+                            // The same header missing at different lines gives separate entries.
+                            string mstr = "// not found! \"" + fn + "\" (referenced in '" + fname + "', line " + (line + 1) + ")";
                             if (!Missing.Contains(mstr)) Missing.Add(mstr);
                         }
                     }
