@@ -161,11 +161,10 @@ namespace ConsoleApplication2
                     // text after the first "#include" characters is parsed, so leading text before
                     // the directive must not itself contain them.
                     string include = cline.Substring(cline.IndexOf("#include") + "#include".Length).TrimStart(new char[] { ' ', '\t' });
-                    // A trailing comment or a space after the closing quote breaks the EndsWith
-                    // test, and the line is silently skipped.
-                    if (include.StartsWith("\"") && include.EndsWith("\""))
+                    // Text after the closing quote, such as a trailing comment, is ignored.
+                    if (include.StartsWith("\"") && include.IndexOf('\"', 1) > 0)
                     {
-                        string fn = include.Trim(new char[] { '\"' });
+                        string fn = include.Substring(1, include.IndexOf('\"', 1) - 1);
                         if (DoReferences)
                         {
                             // Reference pairs are kept unique: a header included twice by the same
@@ -215,11 +214,10 @@ namespace ConsoleApplication2
                                     }
                                 }
                                 Circular.Add("// ! " + new string(' ', idx) + "-> " + fn);
-                                // The file that closed the cycle is banned and popped here,
-                                // because the early return skips the pop at the end of the method.
+                                // The file that closed the cycle is banned from being read again;
+                                // only this include is skipped, and the rest of the file is kept.
                                 Ban.Add(Recursion[Recursion.Count - 1]);
-                                Recursion.RemoveAt(Recursion.Count - 1);
-                                return new List<string>();
+                                continue;
                             }
 
                             // Includes doubles as a visited set across all inputs, so each header
@@ -242,9 +240,9 @@ namespace ConsoleApplication2
                             if (!Missing.Contains(mstr)) Missing.Add(mstr);
                         }
                     }
-                    else if (include.StartsWith("<") && include.EndsWith(">"))
+                    else if (include.StartsWith("<") && include.IndexOf('>') > 0)
                     {
-                        string fn = include.Trim(new char[] { '<', '>' });
+                        string fn = include.Substring(1, include.IndexOf('>') - 1);
                         retlines.Add("// #include <" + fn + ">");
                     }
                 }

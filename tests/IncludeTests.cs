@@ -67,9 +67,11 @@ namespace ConsoleApplication2.Tests
             string dir = Folder(
                 "main.cpp", "#include \"a.h\"\n",
                 "a.h", "#include \"b.h\"\n",
-                "b.h", "#include \"a.h\"\n");
+                "b.h", "#include \"a.h\"\n#include <string.h>\n");
             Run(dir, ".", "*.cpp", "out.h");
             Assert.Equal(new[] {
+                "// #include <string.h>",
+                "#include \"b.h\"",
                 "#include \"a.h\"",
                 "",
                 "#include \"./main.cpp\"",
